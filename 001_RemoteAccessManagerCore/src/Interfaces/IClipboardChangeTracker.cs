@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Core.Interfaces;
+
+public interface IClipboardChangeTracker
+{
+    ValueTask<long?> TryGetChangeVersionAsync(CancellationToken cancellationToken);
+}

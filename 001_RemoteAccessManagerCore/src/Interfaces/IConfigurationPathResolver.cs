@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Core.Interfaces;
+
+public interface IConfigurationPathResolver
+{
+    string ResolveConfigurationDirectory(string workingDirectory);
+}

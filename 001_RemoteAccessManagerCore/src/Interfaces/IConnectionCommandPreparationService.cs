@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Core.Interfaces;
+
+public interface IConnectionCommandPreparationService
+{
+    Task<IConnectionCommandService> PrepareAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Core.Interfaces;
+
+public interface IConnectionCommandSessionService
+{
+    Task<IConnectionCommandSession> CaptureAsync(CancellationToken cancellationToken);
+}

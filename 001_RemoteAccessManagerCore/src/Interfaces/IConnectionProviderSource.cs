@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Core.Interfaces;
+
+public interface IConnectionProviderSource
+{
+    IConnectionProvider? Find(string providerId);
+}

@@ -1,0 +1,9 @@
+namespace RemoteAccessManager.Core.Models;
+
+public enum ConnectionPasswordSource
+{
+    None,
+    VaultReference,
+    OnePasswordReference,
+    LocalStore
+}

@@ -1,0 +1,3 @@
+namespace RemoteAccessManager.Core.Models;
+
+public sealed record ConnectionServiceAvailability(ConnectionServiceState State, string Reason = null);

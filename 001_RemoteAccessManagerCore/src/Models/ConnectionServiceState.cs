@@ -1,0 +1,10 @@
+namespace RemoteAccessManager.Core.Models;
+
+public enum ConnectionServiceState
+{
+    OnDemand,
+    WaitingForConnection,
+    WaitingForService,
+    Ready,
+    Faulted
+}

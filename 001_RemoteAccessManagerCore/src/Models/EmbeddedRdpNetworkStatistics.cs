@@ -1,0 +1,5 @@
+namespace RemoteAccessManager.Core.Models;
+
+public readonly record struct EmbeddedRdpNetworkStatistics(
+    ulong ReceivedBytes,
+    ulong TransmittedBytes);

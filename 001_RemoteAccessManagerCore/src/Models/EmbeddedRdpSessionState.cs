@@ -1,0 +1,10 @@
+namespace RemoteAccessManager.Core.Models;
+
+public enum EmbeddedRdpSessionState
+{
+    Created,
+    Connecting,
+    Connected,
+    Disconnected,
+    Failed
+}

@@ -1,0 +1,8 @@
+namespace RemoteAccessManager.Core.Models;
+
+public enum NetworkTrafficCategory
+{
+    RdpTransport,
+    SshPayload,
+    SmbPayload
+}

@@ -1,0 +1,8 @@
+namespace RemoteAccessManager.Core.Models;
+
+public enum SecretReferenceKind
+{
+    Vault,
+    Keychain,
+    OnePassword
+}

@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Core.Models;
+
+public sealed class SshOptions
+{
+    public string? PrivateKeyPath { get; set; }
+}

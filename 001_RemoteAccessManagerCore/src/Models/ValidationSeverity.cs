@@ -1,0 +1,7 @@
+namespace RemoteAccessManager.Core.Models;
+
+public enum ValidationSeverity
+{
+    Warning,
+    Error
+}

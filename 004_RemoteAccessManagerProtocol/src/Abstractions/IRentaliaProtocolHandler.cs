@@ -1,0 +1,6 @@
+namespace RemoteAccessManager.Protocol.Abstractions;
+
+public interface IRentaliaProtocolHandler
+{
+    Task OnStreamOpenedAsync(IRentaliaStream stream, string metadataJson, CancellationToken cancellationToken);
+}

@@ -1,0 +1,1 @@
+namespace RemoteAccessManager.Protocol.Exec; public sealed record ExecCompletedPayload { public int ExitCode { get; init; } public bool TimedOut { get; init; } public long DurationMilliseconds { get; init; } public string? Message { get; init; } }

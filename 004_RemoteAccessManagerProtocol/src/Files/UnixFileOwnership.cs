@@ -1,0 +1,5 @@
+namespace RemoteAccessManager.Protocol.Files;
+
+public sealed record UnixFileOwnership(
+    string? Owner,
+    string? Group);

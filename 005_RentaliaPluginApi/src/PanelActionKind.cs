@@ -1,0 +1,3 @@
+namespace Rentalia.PluginApi;
+
+public enum PanelActionKind { Custom, View, Edit, Create, Delete, Refresh, Open, Copy }

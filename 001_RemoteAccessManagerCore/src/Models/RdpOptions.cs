@@ -53,7 +53,7 @@ public static class RdpFileBrowserTransportModes
     {
         return value?.Trim().ToLowerInvariant() switch
         {
-            "rentalia" or "ramuxagent" or "rentalia-agent" or "agent" => RentaliaAgent,
+            "rentalia" or "rentaliaagent" or "ramuxagent" or "rentalia-agent" or "agent" => RentaliaAgent,
             Smb => Smb,
             _ => Auto
         };
@@ -67,6 +67,6 @@ public static class RdpFileBrowserTransportModes
         }
 
         var normalized = value.Trim().ToLowerInvariant();
-        return normalized is Auto or "rentalia" or "ramuxagent" or "rentalia-agent" or "agent" or Smb;
+        return normalized is Auto or "rentalia" or "rentaliaagent" or "ramuxagent" or "rentalia-agent" or "agent" or Smb;
     }
 }

@@ -81,6 +81,7 @@ public static class OnePasswordReferenceHistoryPolicy
         var previousWasSeparator = false;
         foreach (var character in trimmed)
         {
+            if (normalized.Length == MaximumDisplayNameLength) break;
             if (char.IsWhiteSpace(character) || char.IsControl(character))
             {
                 if (normalized.Length > 0 && !previousWasSeparator)
@@ -91,7 +92,6 @@ public static class OnePasswordReferenceHistoryPolicy
 
             normalized.Append(character);
             previousWasSeparator = false;
-            if (normalized.Length == MaximumDisplayNameLength) break;
         }
 
         return normalized.ToString().TrimEnd();

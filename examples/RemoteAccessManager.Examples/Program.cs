@@ -1,0 +1,11 @@
+using RemoteAccessManager.Examples;
+
+switch (args.FirstOrDefault())
+{
+    case "core":
+        CoreExample.Run();
+        return 0;
+    default:
+        Console.Error.WriteLine("usage: RemoteAccessManager.Examples core");
+        return 1;
+}

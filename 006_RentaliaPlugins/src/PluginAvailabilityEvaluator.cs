@@ -17,17 +17,17 @@ public static class PluginAvailabilityEvaluator
             return PluginAvailability.Available;
 
         if (target is null)
-            return new PluginAvailability(PluginAvailabilityState.RequiresConnection, "Select a target computer.");
+            return new PluginAvailability(PluginAvailabilityState.Unavailable, "Select a target computer.");
 
         var reason = target.UnavailableReason;
         if (reason is not null)
-            return new PluginAvailability(PluginAvailabilityState.RequiresConnection, reason);
+            return new PluginAvailability(PluginAvailabilityState.Unavailable, reason);
 
         if (requirements.OperatingSystems.Length > 0
             && !requirements.OperatingSystems.Contains(target.OperatingSystem, StringComparer.OrdinalIgnoreCase))
         {
             return new PluginAvailability(
-                PluginAvailabilityState.RequiresConnection,
+                PluginAvailabilityState.Unavailable,
                 $"Requires {string.Join(" / ", requirements.OperatingSystems)}; target OS is {target.OperatingSystem}.");
         }
 
@@ -35,7 +35,7 @@ public static class PluginAvailabilityEvaluator
         if (missing.Length > 0)
         {
             return new PluginAvailability(
-                PluginAvailabilityState.RequiresConnection,
+                PluginAvailabilityState.Unavailable,
                 "Missing capabilities: " + string.Join(", ", missing));
         }
 
@@ -43,7 +43,7 @@ public static class PluginAvailabilityEvaluator
             && !target.Capabilities.Contains("files.writeConditional"))
         {
             return new PluginAvailability(
-                PluginAvailabilityState.Degraded,
+                PluginAvailabilityState.ReadOnly,
                 "This connection does not support version-checked file writes.");
         }
 
@@ -69,7 +69,7 @@ public static class PluginAvailabilityEvaluator
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
-            return new PluginAvailability(PluginAvailabilityState.RequiresConnection, ex.Message);
+            return new PluginAvailability(PluginAvailabilityState.Unavailable, ex.Message);
         }
     }
 
@@ -93,7 +93,7 @@ public static class PluginAvailabilityEvaluator
                         result.Add(new PluginPanelAvailability(
                             extension,
                             new PluginAvailability(
-                                PluginAvailabilityState.RequiresConnection,
+                                PluginAvailabilityState.Unavailable,
                                 package.Error ?? "Enable this plugin first.")));
                         continue;
                     }
@@ -113,7 +113,7 @@ public static class PluginAvailabilityEvaluator
                 {
                     result.Add(new PluginPanelAvailability(
                         extension,
-                        new PluginAvailability(PluginAvailabilityState.RequiresConnection, ex.Message)));
+                        new PluginAvailability(PluginAvailabilityState.Unavailable, ex.Message)));
                 }
             }
         }

@@ -5,7 +5,10 @@ switch (args.FirstOrDefault())
     case "core":
         CoreExample.Run();
         return 0;
+    case "plugins":
+        await PluginsExample.RunAsync();
+        return 0;
     default:
-        Console.Error.WriteLine("usage: RemoteAccessManager.Examples core");
+        Console.Error.WriteLine("usage: RemoteAccessManager.Examples core|plugins");
         return 1;
 }

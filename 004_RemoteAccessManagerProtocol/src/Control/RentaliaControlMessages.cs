@@ -99,3 +99,10 @@ public sealed record RentaliaOpenStreamRejectPayload
 
     public string Message { get; init; } = string.Empty;
 }
+
+public sealed record RentaliaErrorPayload
+{
+    public RentaliaErrorCode ErrorCode { get; init; } = RentaliaErrorCode.Unknown;
+
+    public string Message { get; init; } = string.Empty;
+}

@@ -56,3 +56,24 @@ public sealed record HealthDiskMetricsPayload
     /// </summary>
     public double? UsedPercent { get; init; }
 }
+
+/// <summary>
+/// Response payload answering one health metrics request.
+/// </summary>
+public sealed record HealthMetricsResponsePayload
+{
+    /// <summary>
+    /// Gets the identifier of the request this answers.
+    /// </summary>
+    public string RequestId { get; init; } = string.Empty;
+
+    /// <summary>
+    /// Gets the UTC time when the agent collected the metrics.
+    /// </summary>
+    public DateTimeOffset CollectedAtUtc { get; init; } = DateTimeOffset.UtcNow;
+
+    /// <summary>
+    /// Gets one entry per ready fixed drive.
+    /// </summary>
+    public List<HealthDiskMetricsPayload> Disks { get; init; } = [];
+}

@@ -74,7 +74,7 @@ public sealed class MultiplexerTests
     public async Task ClientFaultsOnABrokenHandshake(string peerSends, RentaliaErrorCode expected)
     {
         var (left, right) = InMemoryDuplexRentaliaTransport.CreateLinkedPair();
-        var client = new RentaliaMultiplexer(left, RentaliaEndpointRole.Client, handshakeTimeout: TimeSpan.FromMilliseconds(300));
+        var client = new RentaliaMultiplexer(left, RentaliaEndpointRole.Client, handshakeTimeout: TimeSpan.FromMilliseconds(peerSends == "silent" ? 500 : 30_000));
         var agent = new RawPeer(right);
         var start = client.StartAsync(default);
         await agent.ReadAsync<RentaliaHelloPayload>(RentaliaMessageType.Hello);

@@ -81,6 +81,8 @@ public sealed class AgentHostTests
 
         Assert.Equal(Environment.MachineName, client.HelloAck!.MachineName);
         Assert.EndsWith("\\" + Environment.UserName, client.HelloAck.WindowsUser);
+        using var process = Process.GetCurrentProcess();
+        Assert.Equal((process.SessionId, Environment.IsPrivilegedProcess), (client.HelloAck.SessionId, client.HelloAck.IsAdministrator));
         Assert.Equal([RentaliaConstants.HealthProtocol, RentaliaConstants.ShellProtocol, RentaliaConstants.SystemProtocol], client.HelloAck.SupportedProtocols);
     }
 

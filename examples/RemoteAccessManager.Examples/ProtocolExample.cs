@@ -48,12 +48,11 @@ public static class ProtocolExample
 
     private static async Task<List<BinarySubframe>> ReadAsync(RemoteAccessManager.Protocol.Abstractions.IRentaliaStream stream, byte last, CancellationToken token)
     {
-        var decoder = new BinarySubframeDecoder();
         var messages = new List<BinarySubframe>();
-        await foreach (var chunk in stream.ReadAllAsync(token))
+        await foreach (var message in stream.ReadSubframesAsync(token))
         {
-            messages.AddRange(decoder.Feed(chunk));
-            if (messages.Any(message => message.MessageType == last)) break;
+            messages.Add(message);
+            if (message.MessageType == last) break;
         }
 
         return messages;

@@ -31,22 +31,18 @@ internal sealed class HealthProtocolHandler(IHealthMetricsProvider provider) : I
 {
     public async Task OnStreamOpenedAsync(IRentaliaStream stream, string metadataJson, CancellationToken cancellationToken)
     {
-        var decoder = new BinarySubframeDecoder();
-        await foreach (var chunk in stream.ReadAllAsync(cancellationToken))
+        await foreach (var message in stream.ReadSubframesAsync(cancellationToken))
         {
-            foreach (var message in decoder.Feed(chunk))
+            switch ((HealthMessageType)message.MessageType)
             {
-                switch ((HealthMessageType)message.MessageType)
-                {
-                    case HealthMessageType.Ping:
-                        await stream.SendAsync(BinarySubframeEncoder.Encode((byte)HealthMessageType.Pong, message.Payload.Span), cancellationToken);
-                        break;
-                    case HealthMessageType.MetricsRequest:
-                        var request = JsonSerializer.Deserialize<HealthMetricsRequestPayload>(message.Payload.Span)!;
-                        var response = new HealthMetricsResponsePayload { RequestId = request.RequestId, Disks = provider.GetDiskMetrics() };
-                        await stream.SendAsync(BinarySubframeEncoder.EncodeJson((byte)HealthMessageType.MetricsResponse, response), cancellationToken);
-                        break;
-                }
+                case HealthMessageType.Ping:
+                    await stream.SendAsync(BinarySubframeEncoder.Encode((byte)HealthMessageType.Pong, message.Payload.Span), cancellationToken);
+                    break;
+                case HealthMessageType.MetricsRequest:
+                    var request = JsonSerializer.Deserialize<HealthMetricsRequestPayload>(message.Payload.Span)!;
+                    var response = new HealthMetricsResponsePayload { RequestId = request.RequestId, Disks = provider.GetDiskMetrics() };
+                    await stream.SendAsync(BinarySubframeEncoder.EncodeJson((byte)HealthMessageType.MetricsResponse, response), cancellationToken);
+                    break;
             }
         }
     }

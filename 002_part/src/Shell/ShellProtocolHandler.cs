@@ -28,10 +28,9 @@ internal sealed class ShellProtocolHandler(IShellSessionFactory sessionFactory) 
         var relay = RelayOutputAsync(stream, session, cancellationToken);
         try
         {
-            var decoder = new BinarySubframeDecoder();
-            await foreach (var chunk in stream.ReadAllAsync(cancellationToken))
+            await foreach (var message in stream.ReadSubframesAsync(cancellationToken))
             {
-                foreach (var message in decoder.Feed(chunk).Where(message => message.MessageType == (byte)ShellMessageType.Input))
+                if (message.MessageType == (byte)ShellMessageType.Input)
                 {
                     await session.WriteInputAsync(message.Payload, cancellationToken);
                 }

@@ -1,5 +1,7 @@
 using System.Buffers.Binary;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
+using RemoteAccessManager.Protocol.Abstractions;
 
 namespace RemoteAccessManager.Protocol.Framing;
 
@@ -50,5 +52,21 @@ public sealed class BinarySubframeDecoder : ChunkedDecoder<BinarySubframe>
         consumed = BinarySubframeEncoder.HeaderLength + length;
         item = new BinarySubframe(buffered[0], buffered[BinarySubframeEncoder.HeaderLength..consumed].ToArray());
         return true;
+    }
+}
+
+public static class BinarySubframeStreamExtensions
+{
+    /// <summary>Yields each whole subframe a stream carries, whatever the chunking, until the stream ends.</summary>
+    public static async IAsyncEnumerable<BinarySubframe> ReadSubframesAsync(this IRentaliaStream stream, [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var decoder = new BinarySubframeDecoder();
+        await foreach (var chunk in stream.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+        {
+            foreach (var subframe in decoder.Feed(chunk))
+            {
+                yield return subframe;
+            }
+        }
     }
 }

@@ -12,9 +12,7 @@ public sealed record RentaliaFrame(RentaliaMessageType MessageType, uint StreamI
     {
         if (payload.Length > RentaliaConstants.MaxFramePayload)
         {
-            throw new RentaliaProtocolException(
-                RentaliaErrorCode.PayloadTooLarge,
-                $"A RENTALIA frame payload of {payload.Length} bytes exceeds {RentaliaConstants.MaxFramePayload} bytes.");
+            throw PayloadTooLarge(payload.Length);
         }
 
         var frame = new byte[RentaliaConstants.HeaderLength + payload.Length];
@@ -26,6 +24,10 @@ public sealed record RentaliaFrame(RentaliaMessageType MessageType, uint StreamI
         payload.CopyTo(frame.AsSpan(RentaliaConstants.HeaderLength));
         return frame;
     }
+
+    internal static RentaliaProtocolException PayloadTooLarge(long length) => new(
+        RentaliaErrorCode.PayloadTooLarge,
+        $"A RENTALIA frame payload of {length} bytes exceeds {RentaliaConstants.MaxFramePayload} bytes.");
 }
 
 /// <summary>
@@ -56,9 +58,7 @@ public sealed class RentaliaFrameReader : ChunkedDecoder<RentaliaFrame>
         var length = BinaryPrimitives.ReadUInt32LittleEndian(buffered[12..]);
         if (length > RentaliaConstants.MaxFramePayload)
         {
-            throw new RentaliaProtocolException(
-                RentaliaErrorCode.PayloadTooLarge,
-                $"A RENTALIA frame payload of {length} bytes exceeds {RentaliaConstants.MaxFramePayload} bytes.");
+            throw RentaliaFrame.PayloadTooLarge(length);
         }
 
         consumed = RentaliaConstants.HeaderLength + (int)length;

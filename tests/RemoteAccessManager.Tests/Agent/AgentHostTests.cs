@@ -63,12 +63,11 @@ public sealed class AgentHostTests
 
     private static async Task<List<BinarySubframe>> ReadUntilAsync(IRentaliaStream stream, byte last)
     {
-        var decoder = new BinarySubframeDecoder();
         var messages = new List<BinarySubframe>();
-        await foreach (var chunk in stream.ReadAllAsync(Timeout))
+        await foreach (var message in stream.ReadSubframesAsync(Timeout))
         {
-            messages.AddRange(decoder.Feed(chunk));
-            if (messages.Any(message => message.MessageType == last)) break;
+            messages.Add(message);
+            if (message.MessageType == last) break;
         }
 
         return messages;

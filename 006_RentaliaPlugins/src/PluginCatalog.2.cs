@@ -186,7 +186,7 @@ public sealed class PluginCatalog
 	{
 		if (string.IsNullOrWhiteSpace(source) || Path.IsPathRooted(source) || source.Contains('\\') || source.Split('/').Any(part => part is ".." or "." or "") || !source.EndsWith(".cs", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Source paths must name C# files inside the plugin directory.");
 		var path = directory;
-		foreach (var part in source.Split('/')) { path = Path.Combine(path, part); RejectLink(path); }
+		foreach (var part in source.Split('/')) { path = Path.Combine(path, part); if (Path.Exists(path)) RejectLink(path); }
 		if (!File.Exists(path)) throw new FileNotFoundException($"Missing source: {source}.");
 		return path;
 	}

@@ -14,17 +14,20 @@ public static class KeychainReferenceParser
             return false;
         }
 
-        if (!Uri.TryCreate(reference, UriKind.Absolute, out var uri)
-            || !string.Equals(uri.Scheme, "keychain", StringComparison.OrdinalIgnoreCase))
+        const string prefix = "keychain://";
+        var text = reference.Trim();
+        if (!text.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
         {
             error = "Keychain reference must use the format 'keychain://<service>/<account>'.";
             return false;
         }
 
-        var service = Uri.UnescapeDataString(uri.Host).Trim();
+        var path = text[prefix.Length..];
+        var slash = path.IndexOf('/');
+        var service = Uri.UnescapeDataString(slash < 0 ? path : path[..slash]).Trim();
         var account = string.Join(
             '/',
-            uri.AbsolutePath
+            (slash < 0 ? string.Empty : path[slash..])
                 .Split('/', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
                 .Select(Uri.UnescapeDataString));
 

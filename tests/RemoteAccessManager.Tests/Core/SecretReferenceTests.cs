@@ -36,6 +36,17 @@ public sealed class SecretReferenceTests
     }
 
     [Fact]
+    public void KeychainReferencesSurviveTheirRoundTrip()
+    {
+        Assert.True(KeychainReferenceParser.TryParse(KeychainReferenceParser.BuildReference("Corp VPN", "alice"), out var vpn, out _));
+        Assert.Equal(("Corp VPN", "alice"), (vpn!.Service, vpn.Account));
+        Assert.True(KeychainReferenceParser.TryParse(KeychainReferenceParser.BuildReference("Corp.Vault", "ops/bob"), out var vault, out _));
+        Assert.Equal(("Corp.Vault", "ops/bob"), (vault!.Service, vault.Account));
+        Assert.False(KeychainReferenceParser.TryParse("vault://x/y", out _, out var schemeError));
+        Assert.Contains("keychain://<service>/<account>", schemeError);
+    }
+
+    [Fact]
     public void CredentialPairsMustComeFromOneSecret()
     {
         Assert.True(CredentialReferencePairValidator.TryValidate(SecretReferenceKind.Vault, "kv/db#user", "kv/db#pass", out _));

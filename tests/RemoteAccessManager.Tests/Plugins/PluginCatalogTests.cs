@@ -20,7 +20,7 @@ public sealed class PluginCatalogTests
         var packages = (await root.Catalog.DiscoverAsync()).ToList();
         var missing = packages[1];
         Assert.Equal(("missing", false), (missing.Id, missing.Enabled));
-        Assert.Contains("P.cs", missing.Error);
+        Assert.Equal("Missing source: P.cs.", missing.Error);
         packages.Remove(missing);
 
         Assert.Equal(
@@ -35,6 +35,18 @@ public sealed class PluginCatalogTests
 
         File.Delete(Path.Combine(root.Catalog.PluginsDirectory, "notes", "NotesPlugin.cs"));
         Assert.Contains("NotesPlugin.cs", (await root.DiscoverAsync(Notes)).Error);
+    }
+
+    [Fact]
+    public async Task SourcesInMissingFoldersAreMissingAndLinkedSourcesAreRefused()
+    {
+        using var root = new PluginRoot();
+        root.Write("gone", PluginRoot.Manifest("gone", sources: "\"sub/Gone.cs\""));
+        root.Write("linked", PluginRoot.Manifest("linked"));
+        File.CreateSymbolicLink(Path.Combine(root.Catalog.PluginsDirectory, "linked", "P.cs"), Path.Combine(root.Catalog.PluginsDirectory, "notes", "NotesPlugin.cs"));
+
+        Assert.Equal("Missing source: sub/Gone.cs.", (await root.DiscoverAsync("gone")).Error);
+        Assert.Equal("Plugin manifests and sources must be regular files, not symbolic links.", (await root.DiscoverAsync("linked")).Error);
     }
 
     [Fact]

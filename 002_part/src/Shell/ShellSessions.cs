@@ -39,8 +39,15 @@ public sealed class ProcessShellSession(ProcessStartInfo startInfo) : IShellSess
 
     public async ValueTask WriteInputAsync(ReadOnlyMemory<byte> input, CancellationToken cancellationToken)
     {
-        await _process.StandardInput.BaseStream.WriteAsync(input, cancellationToken);
-        await _process.StandardInput.BaseStream.FlushAsync(cancellationToken);
+        try
+        {
+            await _process.StandardInput.BaseStream.WriteAsync(input, cancellationToken);
+            await _process.StandardInput.BaseStream.FlushAsync(cancellationToken);
+        }
+        catch (IOException)
+        {
+            // The shell has exited; its remaining output and its exit still come back.
+        }
     }
 
     public async IAsyncEnumerable<byte[]> ReadOutputAsync([EnumeratorCancellation] CancellationToken cancellationToken)

@@ -21,6 +21,7 @@ public sealed class RentaliaMultiplexer : IRentaliaMultiplexer, IAsyncDisposable
     private readonly ConcurrentDictionary<string, IRentaliaProtocolHandler> _handlers = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<uint, RentaliaStream> _streams = new();
     private readonly ConcurrentDictionary<uint, TaskCompletionSource> _pendingOpens = new();
+    private readonly ConcurrentDictionary<Task, byte> _handlerTasks = new();
     private readonly TaskCompletionSource _handshake = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource<Exception?> _completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private Task _readLoop = Task.CompletedTask;
@@ -92,6 +93,11 @@ public sealed class RentaliaMultiplexer : IRentaliaMultiplexer, IAsyncDisposable
         _pendingOpens[streamId] = opened;
         try
         {
+            if (_completion.Task.IsCompleted)
+            {
+                throw Ended(_completion.Task.Result);
+            }
+
             var open = new RentaliaOpenStreamPayload
             {
                 StreamId = streamId,
@@ -117,6 +123,7 @@ public sealed class RentaliaMultiplexer : IRentaliaMultiplexer, IAsyncDisposable
     {
         End(null);
         await _readLoop.ConfigureAwait(false);
+        await Task.WhenAll(_handlerTasks.Keys).ConfigureAwait(false);
     }
 
     internal async ValueTask SendStreamDataAsync(uint streamId, ReadOnlyMemory<byte> data, CancellationToken cancellationToken)
@@ -266,7 +273,9 @@ public sealed class RentaliaMultiplexer : IRentaliaMultiplexer, IAsyncDisposable
         var stream = new RentaliaStream(this, open.StreamId, open.Protocol, RentaliaConstants.MaxPendingBytesPerStream);
         _streams[open.StreamId] = stream;
         await SendControlAsync(RentaliaMessageType.OpenStreamAck, open.StreamId, new RentaliaOpenStreamAckPayload { StreamId = open.StreamId }, cancellationToken).ConfigureAwait(false);
-        _ = Task.Run(() => RunHandlerAsync(handler, stream, open.MetadataJson), CancellationToken.None);
+        var handlerTask = Task.Run(() => RunHandlerAsync(handler, stream, open.MetadataJson), CancellationToken.None);
+        _handlerTasks[handlerTask] = 0;
+        _ = handlerTask.ContinueWith(ended => _handlerTasks.TryRemove(ended, out _), TaskScheduler.Default);
     }
 
     private async Task RunHandlerAsync(IRentaliaProtocolHandler handler, RentaliaStream stream, string metadataJson)
@@ -358,7 +367,10 @@ public sealed class RentaliaMultiplexer : IRentaliaMultiplexer, IAsyncDisposable
         _streams.Clear();
         foreach (var pending in _pendingOpens.Values)
         {
-            pending.TrySetException(fault ?? new RentaliaProtocolException(RentaliaErrorCode.StreamClosed, "The RENTALIA session ended."));
+            pending.TrySetException(Ended(fault));
         }
     }
+
+    private static Exception Ended(Exception? fault)
+        => fault ?? new RentaliaProtocolException(RentaliaErrorCode.StreamClosed, "The RENTALIA session ended.");
 }

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using RemoteAccessManager.Agent.Hosting;
+using RemoteAccessManager.Agent.Shell;
 using RemoteAccessManager.Protocol;
 using RemoteAccessManager.Protocol.Abstractions;
 using RemoteAccessManager.Protocol.Control;
@@ -45,6 +46,30 @@ public sealed class AgentHostTests
                 }
 
                 yield return chunks.Current;
+            }
+        }
+    }
+
+    /// <summary>The real shell, whose disposal takes a moment longer, so that a host that does not wait for it is seen.</summary>
+    private sealed class SlowToEndShells : IShellSessionFactory
+    {
+        public bool Disposed { get; private set; }
+
+        public IShellSession Start() => new SlowToEnd(this, new ShellSessionFactory().Start());
+
+        private sealed class SlowToEnd(SlowToEndShells owner, IShellSession shell) : IShellSession
+        {
+            public ValueTask WriteInputAsync(ReadOnlyMemory<byte> input, CancellationToken cancellationToken) => shell.WriteInputAsync(input, cancellationToken);
+
+            public IAsyncEnumerable<byte[]> ReadOutputAsync(CancellationToken cancellationToken) => shell.ReadOutputAsync(cancellationToken);
+
+            public Task<int> WaitForExitAsync(CancellationToken cancellationToken) => shell.WaitForExitAsync(cancellationToken);
+
+            public async ValueTask DisposeAsync()
+            {
+                await Task.Delay(300);
+                await shell.DisposeAsync();
+                owner.Disposed = true;
             }
         }
     }
@@ -99,6 +124,38 @@ public sealed class AgentHostTests
         var output = string.Concat(messages.Where(message => message.MessageType == (byte)ShellMessageType.Output).Select(message => Encoding.UTF8.GetString(message.Payload.Span)));
         Assert.Contains("hello", output);
         Assert.Equal(3, BinaryPrimitives.ReadInt32LittleEndian(messages[^1].Payload.Span));
+    }
+
+    [Fact]
+    public async Task ShellDropsInputAfterItsExitAndStillReportsOutputAndExit()
+    {
+        var (client, _, _) = await ConnectAsync();
+        var shell = await client.OpenStreamAsync(RentaliaConstants.ShellProtocol, null, Timeout);
+
+        await shell.SendAsync(BinarySubframeEncoder.Encode((byte)ShellMessageType.Input, "echo before; sleep 2 & exit 7\n"u8), Timeout);
+        await Task.Delay(500, Timeout);
+        await shell.SendAsync(BinarySubframeEncoder.Encode((byte)ShellMessageType.Input, "echo after\n"u8), Timeout);
+        var messages = await ReadUntilAsync(shell, (byte)ShellMessageType.Exit);
+
+        Assert.Equal(("before\n", ShellMessageType.Exit), (Encoding.UTF8.GetString(messages[0].Payload.Span), (ShellMessageType)messages[^1].MessageType));
+        Assert.Equal(7, BinaryPrimitives.ReadInt32LittleEndian(messages[^1].Payload.Span));
+    }
+
+    [Fact]
+    public async Task DisposingTheHostWaitsUntilItsShellsHaveEnded()
+    {
+        var (left, right) = InMemoryDuplexRentaliaTransport.CreateLinkedPair();
+        var shells = new SlowToEndShells();
+        var host = new RentaliaAgentHost(right, shells, null, null, null, TimeSpan.FromSeconds(10));
+        var client = new RentaliaMultiplexer(left, RentaliaEndpointRole.Client);
+        await Task.WhenAll(host.StartAsync(Timeout), client.StartAsync(Timeout));
+        var shell = await client.OpenStreamAsync(RentaliaConstants.ShellProtocol, null, Timeout);
+        await shell.SendAsync(BinarySubframeEncoder.Encode((byte)ShellMessageType.Input, "echo started; sleep 354\n"u8), Timeout);
+        Assert.Equal((byte)ShellMessageType.Output, (await ReadUntilAsync(shell, (byte)ShellMessageType.Output)).Single().MessageType);
+
+        await host.DisposeAsync().AsTask().WaitAsync(Timeout);
+
+        Assert.True(shells.Disposed);
     }
 
     [Fact]

@@ -123,6 +123,27 @@ public sealed class MultiplexerTests
     }
 
     [Fact]
+    public async Task OpeningAStreamOnAnEndedSessionThrowsAtOnce()
+    {
+        var (left, right) = InMemoryDuplexRentaliaTransport.CreateLinkedPair();
+        var faulted = new RentaliaMultiplexer(left, RentaliaEndpointRole.Client);
+        var agent = new RawPeer(right);
+        var start = faulted.StartAsync(default);
+        var hello = await agent.ReadAsync<RentaliaHelloPayload>(RentaliaMessageType.Hello);
+        await agent.SendAsync(RentaliaMessageType.HelloAck, new RentaliaHelloAckPayload { SessionTokenEcho = hello.SessionToken });
+        await start.WaitAsync(TimeSpan.FromSeconds(5));
+        await agent.SendAsync(RentaliaMessageType.Error, new RentaliaErrorPayload { ErrorCode = RentaliaErrorCode.AgentError, Message = "bye" });
+        await faulted.Completion.WaitAsync(TimeSpan.FromSeconds(5));
+        var fault = await Assert.ThrowsAsync<RentaliaProtocolException>(() => faulted.OpenStreamAsync("ram.echo.v1", null, default).WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(RentaliaErrorCode.AgentError, fault.ErrorCode);
+
+        var (client, _, _) = await ConnectAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        await client.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+        var ended = await Assert.ThrowsAsync<RentaliaProtocolException>(() => client.OpenStreamAsync("ram.echo.v1", null, default).WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal((RentaliaErrorCode.StreamClosed, "The RENTALIA session ended."), (ended.ErrorCode, ended.Message));
+    }
+
+    [Fact]
     public async Task StreamsCarryMetadataAndBytesBothWaysUntilClosed()
     {
         var (client, _, echo) = await ConnectAsync();

@@ -76,11 +76,11 @@ public sealed class AgentHostTests
 
     private static readonly CancellationToken Timeout = new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token;
 
-    private static async Task<(RentaliaMultiplexer Client, RentaliaAgentHost Host, EndableTransport Transport)> ConnectAsync()
+    private static async Task<(RentaliaMultiplexer Client, RentaliaAgentHost Host, EndableTransport Transport)> ConnectAsync(IShellSessionFactory? shells = null)
     {
         var (left, right) = InMemoryDuplexRentaliaTransport.CreateLinkedPair();
         var transport = new EndableTransport(right);
-        var host = new RentaliaAgentHost(transport, null, null, null, null, TimeSpan.FromSeconds(10));
+        var host = new RentaliaAgentHost(transport, shells, null, null, null, TimeSpan.FromSeconds(10));
         var client = new RentaliaMultiplexer(left, RentaliaEndpointRole.Client);
         await Task.WhenAll(host.StartAsync(Timeout), client.StartAsync(Timeout));
         return (client, host, transport);
@@ -144,11 +144,8 @@ public sealed class AgentHostTests
     [Fact]
     public async Task DisposingTheHostWaitsUntilItsShellsHaveEnded()
     {
-        var (left, right) = InMemoryDuplexRentaliaTransport.CreateLinkedPair();
         var shells = new SlowToEndShells();
-        var host = new RentaliaAgentHost(right, shells, null, null, null, TimeSpan.FromSeconds(10));
-        var client = new RentaliaMultiplexer(left, RentaliaEndpointRole.Client);
-        await Task.WhenAll(host.StartAsync(Timeout), client.StartAsync(Timeout));
+        var (client, host, _) = await ConnectAsync(shells);
         var shell = await client.OpenStreamAsync(RentaliaConstants.ShellProtocol, null, Timeout);
         await shell.SendAsync(BinarySubframeEncoder.Encode((byte)ShellMessageType.Input, "echo started; sleep 354\n"u8), Timeout);
         Assert.Equal((byte)ShellMessageType.Output, (await ReadUntilAsync(shell, (byte)ShellMessageType.Output)).Single().MessageType);

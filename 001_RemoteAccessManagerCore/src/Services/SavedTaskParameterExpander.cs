@@ -698,7 +698,7 @@ public static partial class SavedTaskParameterExpander
         };
 
     private static string QuotePowerShell(string value) =>
-        "'" + value.Replace("'", "''", StringComparison.Ordinal) + "'";
+        "'" + Regex.Replace(value, "['‘’‚‛]", "$0$0") + "'";
 
     private static string QuotePosix(string value) =>
         "'" + value.Replace("'", "'\"'\"'", StringComparison.Ordinal) + "'";

@@ -46,6 +46,9 @@ public sealed class SavedTaskTests
 
         var supplied = SavedTaskParameterExpander.Expand(Task(ssh: "ls {{NAME}}"), new Dictionary<string, string> { ["name"] = "/tmp" });
         Assert.StartsWith("__rentalia_task_input_0='/tmp'\n", supplied.Ssh.Command);
+
+        var typographic = SavedTaskParameterExpander.Expand(Task(rdp: "Write-Output {{name}}"), new Dictionary<string, string> { ["name"] = "it’s; ‘x‛" });
+        Assert.StartsWith("$__rentalia_task_input_0 = 'it’’s; ‘‘x‛‛'\n", typographic.Rdp.Command);
     }
 
     [Theory]

@@ -91,6 +91,13 @@ public sealed class PluginCatalogTests
 
             await session.ExecuteAsync(new PanelActionRequest("delete", new PanelSelection([item.Id])), default);
             Assert.Empty((await session.GetSnapshotAsync(default)).Items);
+
+            await session.ExecuteAsync(new PanelActionRequest("new", new PanelSelection([])), default);
+            await session.ExecuteAsync(new PanelActionRequest("new", new PanelSelection([])), default);
+            File.WriteAllText(Path.Combine(loaded.DataDirectory, "note-2.txt"), "Kept");
+            await session.ExecuteAsync(new PanelActionRequest("delete", new PanelSelection(["note-1.txt"])), default);
+            Assert.Equal("note-3.txt", (await session.ExecuteAsync(new PanelActionRequest("new", new PanelSelection([])), default)).SelectedItemId);
+            Assert.Equal(["4", "8"], (await session.GetSnapshotAsync(default)).Items.Select(note => note.Values["size"]));
         }
 
         loaded.Dispose();

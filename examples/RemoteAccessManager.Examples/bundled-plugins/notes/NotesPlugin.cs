@@ -41,7 +41,13 @@ internal sealed class NotesSession(string directory) : IFilePanelSession
     {
         if (request.ActionId == "new")
         {
-            var name = $"note-{Directory.GetFiles(directory).Length + 1}.txt";
+            var number = Directory.GetFiles(directory).Length + 1;
+            while (File.Exists(Path.Combine(directory, $"note-{number}.txt")))
+            {
+                number++;
+            }
+
+            var name = $"note-{number}.txt";
             await File.WriteAllTextAsync(Path.Combine(directory, name), "New note", cancellationToken);
             return new PanelActionResult(Refresh: true, SelectedItemId: name);
         }

@@ -110,7 +110,8 @@ public sealed class RentaliaMultiplexer : IRentaliaMultiplexer, IAsyncDisposable
         }
         catch
         {
-            _streams.TryRemove(streamId, out _);
+            // Tells the agent, when it holds the stream, that the caller has given it up.
+            await stream.CloseAsync(_lifetime.Token).ConfigureAwait(false);
             throw;
         }
         finally

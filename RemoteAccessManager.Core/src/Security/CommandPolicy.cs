@@ -5,5 +5,5 @@ namespace RemoteAccessManager.Core.Security;
 public sealed partial class CommandPolicy
 {
     [GeneratedRegex(@"\(\(|\[\[|\blet\b|\b(?:integer|float|declare|typeset|local|readonly)\b", RegexOptions.CultureInvariant)]
-    private static partial Regex BashFunctionRegex();
+    private static partial Regex PosixArithmeticEvaluationRegex();
 }

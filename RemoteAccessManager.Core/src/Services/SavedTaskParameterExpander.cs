@@ -621,13 +621,13 @@ public static partial class SavedTaskParameterExpander
 
     private static bool IsEscapedAt(string template, int index, char escapeCharacter)
     {
-        var slashCount = 0;
+        var escapeCount = 0;
         for (var cursor = index - 1; cursor >= 0 && template[cursor] == escapeCharacter; cursor--)
         {
-            slashCount++;
+            escapeCount++;
         }
 
-        return slashCount % 2 != 0;
+        return escapeCount % 2 != 0;
     }
 
     private static bool IsInsideSquareBracketExpression(string template, int position)

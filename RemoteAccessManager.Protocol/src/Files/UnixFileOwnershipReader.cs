@@ -43,9 +43,9 @@ public sealed class UnixFileOwnershipReader
     private static string Resolve(uint id, Dictionary<uint, string> cache, bool isGroup)
     {
         if (cache.TryGetValue(id, out string? value)) return value;
-        string by = id.ToString(CultureInfo.InvariantCulture);
+        string idText = id.ToString(CultureInfo.InvariantCulture);
         string? display = LookupName(id, isGroup);
-        value = string.IsNullOrEmpty(display) ? by : display + " (" + by + ")";
+        value = string.IsNullOrEmpty(display) ? idText : display + " (" + idText + ")";
         cache.Add(id, value);
         return value;
     }

@@ -48,7 +48,7 @@ public sealed class ConnectionConfigurationValidator
             issues.Add(new ValidationIssue("Connection name is required.", ValidationSeverity.Error, id));
         }
 
-        if (ConnectionTypeParser.TryParse(connection.Type, out var parsedType) && string.IsNullOrWhiteSpace(connection.Host))
+        if (ConnectionTypeParser.TryParse(connection.Type, out _) && string.IsNullOrWhiteSpace(connection.Host))
         {
             issues.Add(new ValidationIssue("Connection host is required.", ValidationSeverity.Error, id));
         }
@@ -260,7 +260,7 @@ public sealed class ConnectionConfigurationValidator
         }
 
         var smb = fileBrowser.Smb ?? new RdpSmbFileBrowserOptions();
-        if (smb.Port is not (445 or 139))
+        if (smb.Port is not (RdpSmbFileBrowserOptions.DefaultPort or 139))
         {
             issues.Add(new ValidationIssue(
                 "rdp.fileBrowser.smb.port must be 445 for direct TCP hosting or 139 for NetBIOS over TCP.",

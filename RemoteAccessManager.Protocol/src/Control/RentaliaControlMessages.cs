@@ -15,7 +15,7 @@ public sealed record RentaliaHelloPayload
 
     public string ClientVersion { get; init; } = "0.1.0";
 
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = RentaliaConstants.Version;
 
     public string[] SupportedProtocols { get; init; } =
     [
@@ -37,7 +37,7 @@ public sealed record RentaliaHelloAckPayload
 
     public string AgentVersion { get; init; } = "0.1.0";
 
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = RentaliaConstants.Version;
 
     public string WindowsUser { get; init; } = string.Empty;
 
